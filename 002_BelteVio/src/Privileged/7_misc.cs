@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace BelteVio.Privileged
+{
+	public delegate Task<PrivResponse> PrivOperation(IReadOnlyDictionary<string,string> args, CancellationToken ct);
+}
+namespace BelteVio.Services
+{
+	public interface IQuotaMirror
+	{
+		byte[]? Read();
+
+		void Write(byte[] data);
+	}
+}
+namespace BelteVio.Services
+{
+	internal static class LicenseKey
+	{
+		/// <summary>
+		/// Public key only, as PEM text; the \n separators keep the header, body and footer on
+		/// separate lines.
+		/// </summary>
+		public const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEyKiQ6KxSzh9Zy/35ZUNv4XY5Gqe9\nArBlKXaZLf1pgYF1qLkfKAaeb/X3Bn7gUkpN5e5FvSBdVS0bc7d6m89F1w==\n-----END PUBLIC KEY-----";
+	}
+}
+namespace BelteVio.Services
+{
+	public enum LogLevel
+	{
+		/// <summary>
+		/// Numbered by declaration order, so Success ranks above Error in numeric comparisons.
+		/// </summary>
+		Debug,
+		Info,
+		Warn,
+		Error,
+		Success
+	}
+}
