@@ -1,4 +1,5 @@
 using System;
+using BelteVio.Helpers;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;

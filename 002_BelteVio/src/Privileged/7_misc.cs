@@ -8,15 +8,6 @@ namespace BelteVio.Privileged
 }
 namespace BelteVio.Services
 {
-	public interface IQuotaMirror
-	{
-		byte[]? Read();
-
-		void Write(byte[] data);
-	}
-}
-namespace BelteVio.Services
-{
 	internal static class LicenseKey
 	{
 		/// <summary>

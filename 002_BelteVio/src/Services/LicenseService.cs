@@ -118,7 +118,11 @@ public sealed class LicenseService : IDisposable
         catch (Exception ex) { Swallow.Log(ex); }
         // Falls back to the computer name when the registry value is missing or unreadable.
         if (machine.Length == 0) machine = Environment.MachineName;
-        var user = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        string? sid = null;
+        // Mono has no Windows SIDs and throws here; the user name then stands in as for a null SID.
+        try { sid = WindowsIdentity.GetCurrent().User?.Value; }
+        catch (NotImplementedException ex) { Swallow.Log(ex); }
+        var user = sid ?? Environment.UserName;
         // The hash covers machine and Windows user, so each user account on one PC counts as its
         // own device.
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes($"beltevio|{machine}|{user}"));

@@ -10,7 +10,7 @@ public static class UiEnvironment
     /// <summary>
     /// Example: 260 px at 144 dpi gives 260 * 1.5 = 390.
     /// </summary>
-    public static int Scale(int px, Control c) => (int)Math.Round(px * (c.DeviceDpi / 96.0));
+    public static int Scale(int px, Control c) { using var g = Graphics.FromHwnd(c.IsHandleCreated ? c.Handle : IntPtr.Zero); return (int)Math.Round(px * (g.DpiX / 96.0)); }
 }
 
 public static class WindowHelper
