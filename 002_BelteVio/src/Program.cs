@@ -24,10 +24,23 @@ internal static class Program
         var quota = new UsageQuota(log);
         var license = new LicenseService(log, http);
 
+        var auth = new TokenAuth(config);
+        log.Info(Loc.L($"[Auth] {auth.HashCount} Token-Hash(es), Legacy-Token {(auth.LegacyActive ? "aktiv" : "aus")}, {auth.InvalidCount} ungültige Einträge",
+            $"[Auth] {auth.HashCount} token hash(es), legacy token {(auth.LegacyActive ? "active" : "off")}, {auth.InvalidCount} invalid entries"));
+        var oauth = new OAuthService(config, log, auth);
+        var hub = new NotifyStreamHub();
+        var tools = new List<McpTool>();
+        tools.AddRange(AppTools.Create(oauth, customCommands));
+        using var mcp = new McpServer(config, log, auth, oauth, hub, quota, license, tools);
+        using var httpServer = new HttpCommandServer(config, log, customCommands);
+        var mcpListening = mcp.Start();
+        var httpListening = config.HttpEnabled && httpServer.Start();
+
         var logForm = new LogForm(log, config, uiSettings);
         var autostart = new AutostartService(log);
         var tray = new TrayIconService(log, customCommands, logForm, config, autostart, quota, license);
         logForm.Show();
+        tray.ShowStartHint(httpListening, mcpListening);
 
         try
         {

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("BelteVio")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7e32e4dbbb4e94bd0313bf8f643d555cfaa9ae33")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+27a23f795cf1623f386cb2c26df6c46662ca7891")]
 [assembly: System.Reflection.AssemblyProductAttribute("BelteVio")]
 [assembly: System.Reflection.AssemblyTitleAttribute("BelteVio")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
