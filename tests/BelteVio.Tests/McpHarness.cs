@@ -1,0 +1,63 @@
+using System.Text.Json;
+using BelteVio.Services;
+
+namespace BelteVio.Tests;
+
+/// <summary>Keeps the usage count in memory instead of the registry.</summary>
+internal sealed class MemoryMirror : IQuotaMirror
+{
+    public byte[]? Data;
+    public byte[] Read() => Data!;
+    public void Write(byte[] data) => Data = data;
+}
+
+/// <summary>
+/// The MCP server as Program builds it, with the given tools, a usage count in a temp folder and a
+/// licence service with nothing stored; calls go through its JSON-RPC handling.
+/// </summary>
+internal sealed class McpHarness : IDisposable
+{
+    public static readonly LogService Log = new();
+    public readonly string Dir = TempDir();
+    public readonly AppConfig Config;
+    public readonly UsageQuota Quota;
+    public readonly LicenseService License;
+    public readonly McpServer Server;
+
+    public McpHarness(IEnumerable<McpTool> tools, string envText = "McpToken=test-token\n")
+    {
+        File.WriteAllText(Path.Combine(Dir, ".env"), envText);
+        Config = new AppConfig(Path.Combine(Dir, ".env"));
+        var auth = new TokenAuth(Config);
+        Quota = new UsageQuota(Path.Combine(Dir, "usage.dat"), new MemoryMirror(), () => DateTime.UtcNow, _ => { });
+        License = new LicenseService(Path.Combine(Dir, "license.json"), new HttpClient(), "", "device", "http://127.0.0.1:9/", () => DateTimeOffset.UtcNow, _ => { });
+        Server = new McpServer(Config, Log, auth, new OAuthService(Config, Log, auth), new NotifyStreamHub(), Quota, License, tools);
+    }
+
+    public static string TempDir()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "beltevio-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>Calls a tool; returns its text and whether it failed.</summary>
+    public async Task<(string Text, bool IsError)> CallAsync(string tool, object? arguments = null)
+    {
+        var reply = await RpcAsync(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments = arguments ?? new { } } });
+        var result = reply.GetProperty("result");
+        return (result.GetProperty("content")[0].GetProperty("text").GetString()!, result.GetProperty("isError").GetBoolean());
+    }
+
+    public async Task<JsonElement> RpcAsync(object message)
+    {
+        var reply = await Server.RpcAsync(JsonSerializer.Serialize(message), "test");
+        return JsonDocument.Parse(reply!.ToJsonString()).RootElement;
+    }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        License.Dispose();
+    }
+}
