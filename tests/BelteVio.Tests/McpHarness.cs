@@ -22,16 +22,32 @@ internal sealed class McpHarness : IDisposable
     public readonly AppConfig Config;
     public readonly UsageQuota Quota;
     public readonly LicenseService License;
+    public readonly OAuthService OAuth;
     public readonly McpServer Server;
 
-    public McpHarness(IEnumerable<McpTool> tools, string envText = "McpToken=test-token\n")
+    public McpHarness(IEnumerable<McpTool> tools, string envText = "McpToken=test-token\n", int usedThisMonth = 0)
     {
         File.WriteAllText(Path.Combine(Dir, ".env"), envText);
+        if (usedThisMonth > 0)
+            File.WriteAllBytes(Path.Combine(Dir, "usage.dat"), System.Security.Cryptography.ProtectedData.Protect(
+                JsonSerializer.SerializeToUtf8Bytes(new { m = DateTime.UtcNow.ToString("yyyy-MM"), u = usedThisMonth }),
+                System.Text.Encoding.UTF8.GetBytes("beltevio.usage.v1"), System.Security.Cryptography.DataProtectionScope.CurrentUser));
         Config = new AppConfig(Path.Combine(Dir, ".env"));
         var auth = new TokenAuth(Config);
         Quota = new UsageQuota(Path.Combine(Dir, "usage.dat"), new MemoryMirror(), () => DateTime.UtcNow, _ => { });
         License = new LicenseService(Path.Combine(Dir, "license.json"), new HttpClient(), "", "device", "http://127.0.0.1:9/", () => DateTimeOffset.UtcNow, _ => { });
-        Server = new McpServer(Config, Log, auth, new OAuthService(Config, Log, auth), new NotifyStreamHub(), Quota, License, tools);
+        OAuth = new OAuthService(Config, Log, auth);
+        Server = new McpServer(Config, Log, auth, OAuth, new NotifyStreamHub(), Quota, License, tools);
+    }
+
+    /// <summary>A free port on 127.0.0.1 for a server of the test.</summary>
+    public static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
     }
 
     public static string TempDir()
