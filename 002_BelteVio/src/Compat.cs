@@ -74,32 +74,41 @@ namespace Polyfills
 
         extension(TextBox target)
         {
-            /// <summary>Hint text shown in the box while it is empty.</summary>
+            /// <summary>Hint text drawn in the box while it is empty.</summary>
             public string PlaceholderText
             {
-                get => target.Controls.OfType<Label>().FirstOrDefault(l => Equals(l.Tag, "placeholder"))?.Text ?? "";
-                set
-                {
-                    var hint = target.Controls.OfType<Label>().FirstOrDefault(l => Equals(l.Tag, "placeholder"));
-                    if (hint == null)
-                    {
-                        hint = new Label { Tag = "placeholder", Dock = DockStyle.Fill, AutoSize = false, BackColor = Color.Transparent, Cursor = Cursors.IBeam };
-                        hint.Click += (_, _) => target.Focus();
-                        target.Controls.Add(hint);
-                        void Sync()
-                        {
-                            hint.Font = target.Font;
-                            hint.ForeColor = Color.FromArgb((target.ForeColor.R + target.BackColor.R) / 2,
-                                (target.ForeColor.G + target.BackColor.G) / 2, (target.ForeColor.B + target.BackColor.B) / 2);
-                            hint.Visible = target.TextLength == 0;
-                        }
-                        target.TextChanged += (_, _) => Sync();
-                        target.FontChanged += (_, _) => Sync();
-                        target.ForeColorChanged += (_, _) => Sync();
-                        Sync();
-                    }
-                    hint.Text = value;
-                }
+                get => Hints.TryGetValue(target, out var hint) ? hint.Text : "";
+                set => Hints.GetValue(target, box => new CueBanner(box)).Text = value;
+            }
+        }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, CueBanner> Hints = new();
+
+        /// <summary>Paints the hint after the box has painted itself (net48 and Mono draw none).</summary>
+        sealed class CueBanner : NativeWindow
+        {
+            const int WM_PAINT = 0x000F;
+            readonly TextBox _box;
+            public string Text = "";
+
+            public CueBanner(TextBox box)
+            {
+                _box = box;
+                if (box.IsHandleCreated) AssignHandle(box.Handle);
+                box.HandleCreated += (_, _) => AssignHandle(box.Handle);
+                box.HandleDestroyed += (_, _) => ReleaseHandle();
+                box.TextChanged += (_, _) => box.Invalidate();
+            }
+
+            protected override void WndProc(ref Message m)
+            {
+                base.WndProc(ref m);
+                if (m.Msg != WM_PAINT || _box.TextLength > 0 || Text.Length == 0) return;
+                using var g = _box.CreateGraphics();
+                var color = Color.FromArgb((_box.ForeColor.R + _box.BackColor.R) / 2,
+                    (_box.ForeColor.G + _box.BackColor.G) / 2, (_box.ForeColor.B + _box.BackColor.B) / 2);
+                TextRenderer.DrawText(g, Text, _box.Font, _box.ClientRectangle, color, _box.BackColor,
+                    TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }
     }

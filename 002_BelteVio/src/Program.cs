@@ -30,7 +30,10 @@ internal static class Program
         var oauth = new OAuthService(config, log, auth);
         var hub = new NotifyStreamHub();
         var tools = new List<McpTool>();
+        var secrets = new SecretService(log);
         tools.AddRange(AppTools.Create(oauth, customCommands));
+        tools.AddRange(InfoTools.Create(new WetterService(http, log), new NachrichtenService(http, log)));
+        tools.AddRange(SshTools.Create(config, secrets, log));
         using var mcp = new McpServer(config, log, auth, oauth, hub, quota, license, tools);
         using var httpServer = new HttpCommandServer(config, log, customCommands);
         var mcpListening = mcp.Start();

@@ -49,7 +49,7 @@ public static class AppTools
     public static string StartExe(string path, string? arguments, string? workingDir)
     {
         var commandLine = "\"" + path + "\"" + (string.IsNullOrWhiteSpace(arguments) ? "" : " " + arguments);
-        var pid = RestrictedProcess.Launch(commandLine, workingDir ?? Path.GetDirectoryName(path) ?? "");
+        var pid = Restricted(() => RestrictedProcess.Launch(commandLine, workingDir ?? Path.GetDirectoryName(path) ?? ""));
         return Json(new { pid });
     }
 
@@ -64,8 +64,19 @@ public static class AppTools
             "py" => "python " + quoted,
             _ => throw new InvalidOperationException(Loc.L("Kein Skript (ps1, bat, cmd, vbs, py): ", "Not a script (ps1, bat, cmd, vbs, py): ") + path),
         };
-        var result = RestrictedProcess.Run(commandLine, Path.GetDirectoryName(path) ?? "", null, ScriptMemoryLimit,
-            TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds, 1, 3600)));
+        var result = Restricted(() => RestrictedProcess.Run(commandLine, Path.GetDirectoryName(path) ?? "", null, ScriptMemoryLimit,
+            TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds, 1, 3600))));
         return Json(new { exit_code = result.ExitCode, timed_out = result.TimedOut });
+    }
+
+    /// <summary>RestrictedProcess needs kernel32 and advapi32; elsewhere this says so instead of a bare loader error.</summary>
+    private static T Restricted<T>(Func<T> start)
+    {
+        try { return start(); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        {
+            throw new PlatformNotSupportedException(Loc.L("Eingeschränkter Prozessstart braucht Windows (kernel32/advapi32): ",
+                "Restricted process start needs Windows (kernel32/advapi32): ") + ex.Message, ex);
+        }
     }
 }
