@@ -29,9 +29,11 @@ internal static class Program
             $"[Auth] {auth.HashCount} token hash(es), legacy token {(auth.LegacyActive ? "active" : "off")}, {auth.InvalidCount} invalid entries"));
         var oauth = new OAuthService(config, log, auth);
         var hub = new NotifyStreamHub();
-        var tools = new List<McpTool>();
         var secrets = new SecretService(log);
+        var jobs = new JobService(log);
+        var tools = new List<McpTool>();
         tools.AddRange(AppTools.Create(oauth, customCommands));
+        tools.AddRange(SystemTools.Create(jobs, new TrashService(log), secrets));
         tools.AddRange(InfoTools.Create(new WetterService(http, log), new NachrichtenService(http, log)));
         tools.AddRange(SshTools.Create(config, secrets, log));
         using var mcp = new McpServer(config, log, auth, oauth, hub, quota, license, tools);
@@ -54,6 +56,7 @@ internal static class Program
             log.Info(Loc.L("[App] Beendet", "[App] Stopped"));
             tray.Dispose();
             license.Dispose();
+            jobs.Dispose();
             log.Flush(TimeSpan.FromSeconds(3));
         }
     }

@@ -4,7 +4,8 @@
 #   sshd.sh start     prints export lines (BELTEVIO_TEST_SSH_PORT/USER/PASS/FP/DIR/CTL) for eval
 #   sshd.sh key a|b   serves host key a or b from now on (SIGHUP, waits until the new key is served)
 #   sshd.sh stop      ends the server and removes its dir
-# start creates the user with useradd/chpasswd (needs root) and sets a fresh password each run.
+# start creates the user with useradd/chpasswd (needs root) with a random password, kept root-only in
+# /var/lib/beltevio-ssh so that runs at the same time agree on it.
 set -euo pipefail
 user=beltevio-ssh
 
@@ -17,8 +18,12 @@ start)
     ssh-keygen -q -t ed25519 -N '' -C a -f "$dir/key_a"
     ssh-keygen -q -t ed25519 -N '' -C b -f "$dir/key_b"
     cp "$dir/key_a" "$dir/host_key"; cp "$dir/key_a.pub" "$dir/host_key.pub"
-    pass=$(head -c 12 /dev/urandom | base64 | tr -d '/+=')
     id "$user" >/dev/null 2>&1 || useradd -m -s /bin/sh "$user"
+    if [ ! -s /var/lib/beltevio-ssh/pass ]; then
+        mkdir -p -m 700 /var/lib/beltevio-ssh
+        head -c 12 /dev/urandom | base64 | tr -d '/+=' > /var/lib/beltevio-ssh/pass
+    fi
+    pass=$(cat /var/lib/beltevio-ssh/pass)
     echo "$user:$pass" | chpasswd
     mkdir -p /run/sshd
     for _ in 1 2 3 4 5; do

@@ -3,6 +3,17 @@ using BelteVio.Services;
 
 namespace BelteVio.Tests;
 
+internal static class TestStart
+{
+    /// <summary>
+    /// Mono makes its DPAPI key on first use without a lock; tests running in parallel could each
+    /// make one and then fail to read each other's data. One use before any test settles it.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void SettleDpapiKey()
+        => System.Security.Cryptography.ProtectedData.Protect([1], null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+}
+
 /// <summary>Keeps the usage count in memory instead of the registry.</summary>
 internal sealed class MemoryMirror : IQuotaMirror
 {

@@ -7,9 +7,10 @@ namespace BelteVio.Tests;
 
 /// <summary>
 /// ssh_exec against the real sshd that run-tests.sh starts (stubs/ssh/sshd.sh). The collection keeps
-/// every user of that server sequential, since one test switches its host key.
+/// every user of that server sequential, since one test switches its host key; it shares the
+/// DataDir collection because it writes secrets.json too.
 /// </summary>
-[Collection("sshd")]
+[Collection("DataDir")]
 public sealed class SshToolsTests : IDisposable
 {
     private readonly List<string> _warnings = new();
