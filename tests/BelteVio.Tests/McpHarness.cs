@@ -37,6 +37,10 @@ internal sealed class McpHarness : IDisposable
     public readonly McpServer Server;
 
     public McpHarness(IEnumerable<McpTool> tools, string envText = "McpToken=test-token\n", int usedThisMonth = 0)
+        : this(_ => tools, envText, usedThisMonth) { }
+
+    /// <summary>Tools made from the harness's own services (its OAuthService), as Program hands them.</summary>
+    public McpHarness(Func<McpHarness, IEnumerable<McpTool>> tools, string envText = "McpToken=test-token\n", int usedThisMonth = 0)
     {
         File.WriteAllText(Path.Combine(Dir, ".env"), envText);
         if (usedThisMonth > 0)
@@ -48,7 +52,7 @@ internal sealed class McpHarness : IDisposable
         Quota = new UsageQuota(Path.Combine(Dir, "usage.dat"), new MemoryMirror(), () => DateTime.UtcNow, _ => { });
         License = new LicenseService(Path.Combine(Dir, "license.json"), new HttpClient(), "", "device", "http://127.0.0.1:9/", () => DateTimeOffset.UtcNow, _ => { });
         OAuth = new OAuthService(Config, Log, auth);
-        Server = new McpServer(Config, Log, auth, OAuth, new NotifyStreamHub(), Quota, License, tools);
+        Server = new McpServer(Config, Log, auth, OAuth, new NotifyStreamHub(), Quota, License, tools(this));
     }
 
     /// <summary>A free port on 127.0.0.1 for a server of the test.</summary>

@@ -16,8 +16,7 @@ public class McpServerTests
     {
         var port = McpHarness.FreePort();
         var env = $"McpToken=test-token\nMcpPort={port}\nOAuthIssuer=http://127.0.0.1:{port}\n{extra}";
-        var mcp = new McpHarness([], env);
-        mcp = new McpHarness(AppTools.Create(mcp.OAuth, commands ?? new CustomCommandsService(McpHarness.Log)), env);
+        var mcp = new McpHarness(h => AppTools.Create(h.OAuth, commands ?? new CustomCommandsService(McpHarness.Log)), env);
         Assert.True(mcp.Server.Start());
         return (mcp, $"http://127.0.0.1:{port}");
     }
@@ -62,7 +61,7 @@ public class McpServerTests
     [InlineData("""{"jsonrpc":"2.0","id":1,"method":"tools/call","params":{"name":"oauth_revoke","arguments":{}}}""", -32602)]
     public async Task Rpc_Errors(string body, int code)
     {
-        using var mcp = new McpHarness(AppTools.Create(new McpHarness([]).OAuth, new CustomCommandsService(McpHarness.Log)));
+        using var mcp = new McpHarness(h => AppTools.Create(h.OAuth, new CustomCommandsService(McpHarness.Log)));
         var reply = await mcp.Server.RpcAsync(body, "test");
         Assert.Equal(code, (int)reply!["error"]!["code"]!);
     }
@@ -141,8 +140,28 @@ public class McpServerTests
 
         const string ping = """{"jsonrpc":"2.0","id":1,"method":"ping"}""";
         Assert.Equal(HttpStatusCode.OK, (await PostAsync(url + "/mcp", access, ping)).StatusCode);
-        Assert.Equal(2, mcp.OAuth.Revoke(clientId));
+        Assert.Contains("\"removed\": 2", (await mcp.CallAsync("oauth_revoke", new { client_id = clientId })).Text);
         Assert.Equal(HttpStatusCode.Unauthorized, (await PostAsync(url + "/mcp", access, ping)).StatusCode);
+    }
+
+    [Fact]
+    public async Task CustomCommandsAndStartTools()
+    {
+        var commands = new CustomCommandsService(McpHarness.Log);
+        commands.AddOrUpdate(new CustomCommand { Route = "notes", Type = "app_start_url", Target = "https://example.org/" });
+        using var mcp = new McpHarness(h => AppTools.Create(h.OAuth, commands));
+        Assert.Contains("\"notes\"", (await mcp.CallAsync("custom_commands")).Text);
+        Assert.Contains("true", (await mcp.CallAsync("custom_command_remove", new { route = "/notes" })).Text);
+        Assert.Null(commands.FindByRoute("notes"));
+
+        // Here (Mono on Linux) each start ends in its own failure path, reported as the tool's error.
+        var url = await mcp.CallAsync("app_start_url", new { url = "file:///etc/passwd" });
+        Assert.True(url.IsError);
+        Assert.Contains("http(s)", url.Text);
+        var exe = await mcp.CallAsync("app_start_exe", new { path = "/bin/true" });
+        Assert.True(exe.IsError);
+        Assert.Contains("Windows", exe.Text);
+        Assert.True((await mcp.CallAsync("run_script", new { path = "/tmp/x.txt" })).IsError);
     }
 
     [Fact]
