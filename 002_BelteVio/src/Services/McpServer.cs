@@ -187,12 +187,13 @@ public sealed class McpServer : IDisposable
 
     private static async Task<string> ReadBodyAsync(HttpListenerContext ctx)
     {
+        // At most MaxBody characters; a longer body is cut and then fails to parse.
         using var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8);
-        var buffer = new char[MaxBody];
-        var total = 0;
+        var body = new StringBuilder();
+        var buffer = new char[8192];
         int n;
-        while (total < MaxBody && (n = await reader.ReadAsync(buffer, total, MaxBody - total).ConfigureAwait(false)) > 0) total += n;
-        return new string(buffer, 0, total);
+        while (body.Length < MaxBody && (n = await reader.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0) body.Append(buffer, 0, n);
+        return body.ToString();
     }
 
     /// <summary>Answers one JSON-RPC message; null for a notification (no id).</summary>

@@ -20,7 +20,6 @@ public sealed class LogForm : Form
     private readonly ToastOverlay _toast = new();
     private readonly Panel _header = new() { Dock = DockStyle.Top, BackColor = Theme.ChromeBack };
     private readonly Button _captionButton = new();
-    private readonly Label _filterLabel = new();
     private readonly TextBox _filter = new();
     private readonly ContextMenuStrip _listMenu = new();
     /// <summary>
@@ -106,21 +105,16 @@ public sealed class LogForm : Form
         _captionButton.AccessibleDescription = Loc.L("Öffnet die Befehlspalette (Strg+Umschalt+P)", "Opens the command palette (Ctrl+Shift+P)");
         _captionButton.Click += (_, _) => TogglePalette();
 
-        _filterLabel.Text = Loc.L("Filter", "Filter");
-        _filterLabel.AutoSize = true;
-        _filterLabel.ForeColor = Theme.TextMuted;
-        _filterLabel.BackColor = Theme.ChromeBack;
-
         _filter.BorderStyle = BorderStyle.FixedSingle;
         _filter.BackColor = Theme.ControlBack;
         _filter.ForeColor = Theme.Text;
         _filter.Font = Theme.UiFont(9.5f);
         _filter.Width = UiEnvironment.Scale(220, this);
+        _filter.PlaceholderText = Loc.L("Filter", "Filter");
         _filter.AccessibleName = Loc.L("Log filtern", "Filter log");
         _filter.TextChanged += (_, _) => ApplyFilter();
 
         _header.Controls.Add(_captionButton);
-        _header.Controls.Add(_filterLabel);
         _header.Controls.Add(_filter);
         _header.Layout += (_, _) => LayoutHeader();
         _header.Paint += (_, e) =>
@@ -136,8 +130,6 @@ public sealed class LogForm : Form
         var h = _header.ClientSize.Height;
         _captionButton.Location = new Point(pad, Math.Max(0, (h - _captionButton.Height) / 2));
         _filter.Location = new Point(Math.Max(0, _header.ClientSize.Width - pad - _filter.Width), Math.Max(0, (h - _filter.Height) / 2));
-        _filterLabel.Location = new Point(Math.Max(0, _filter.Left - _filterLabel.Width - UiEnvironment.Scale(6, this)),
-            Math.Max(0, (h - _filterLabel.Height) / 2));
     }
 
     private void BuildListMenu()
