@@ -105,8 +105,7 @@ namespace Polyfills
                 base.WndProc(ref m);
                 if (m.Msg != WM_PAINT || _box.TextLength > 0 || Text.Length == 0) return;
                 using var g = _box.CreateGraphics();
-                var color = Color.FromArgb((_box.ForeColor.R + _box.BackColor.R) / 2,
-                    (_box.ForeColor.G + _box.BackColor.G) / 2, (_box.ForeColor.B + _box.BackColor.B) / 2);
+                var color = BelteVio.UI.LogColors.Blend(_box.ForeColor, _box.BackColor, 0.5);
                 TextRenderer.DrawText(g, Text, _box.Font, _box.ClientRectangle, color, _box.BackColor,
                     TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
