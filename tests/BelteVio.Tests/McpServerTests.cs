@@ -15,10 +15,10 @@ public class McpServerTests
     private static (McpHarness Mcp, string Url) Start(CustomCommandsService? commands = null, string extra = "")
     {
         var port = McpHarness.FreePort();
-        var env = $"McpToken=test-token\nMcpPort={port}\nOAuthIssuer=http://127.0.0.1:{port}\n{extra}";
+        var env = $"McpToken=test-token\nMcpPort={port}\nOAuthIssuer=http://localhost:{port}\n{extra}";
         var mcp = new McpHarness(h => AppTools.Create(h.OAuth, commands ?? new CustomCommandsService(McpHarness.Log)), env);
         Assert.True(mcp.Server.Start());
-        return (mcp, $"http://127.0.0.1:{port}");
+        return (mcp, $"http://localhost:{port}");
     }
 
     private static async Task<HttpResponseMessage> PostAsync(string url, string? token, string body)
@@ -174,7 +174,7 @@ public class McpServerTests
         commands.AddOrUpdate(new CustomCommand { Route = "notes", Type = "run_script", Target = Path.Combine(dir, "notes.txt") });
         using var server = new HttpCommandServer(new AppConfig(Path.Combine(dir, ".env")), McpHarness.Log, commands);
         Assert.True(server.Start());
-        var url = $"http://127.0.0.1:{port}/";
+        var url = $"http://localhost:{port}/";
         Assert.Equal(HttpStatusCode.Unauthorized, (await Http.GetAsync(url + "notes")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Http.GetAsync(url + "notes?token=wrong")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Http.GetAsync(url + "unknown?token=http-token")).StatusCode);

@@ -49,7 +49,7 @@ public static class AppTools
     public static string StartExe(string path, string? arguments, string? workingDir)
     {
         var commandLine = "\"" + path + "\"" + (string.IsNullOrWhiteSpace(arguments) ? "" : " " + arguments);
-        var pid = Restricted(() => RestrictedProcess.Launch(commandLine, workingDir ?? Path.GetDirectoryName(path) ?? ""));
+        var pid = Restricted(() => RestrictedProcess.Launch(commandLine, workingDir ?? Path.GetDirectoryName(Path.GetFullPath(path)) ?? ""));
         return Json(new { pid });
     }
 
@@ -64,7 +64,7 @@ public static class AppTools
             "py" => "python " + quoted,
             _ => throw new InvalidOperationException(Loc.L("Kein Skript (ps1, bat, cmd, vbs, py): ", "Not a script (ps1, bat, cmd, vbs, py): ") + path),
         };
-        var result = Restricted(() => RestrictedProcess.Run(commandLine, Path.GetDirectoryName(path) ?? "", null, ScriptMemoryLimit,
+        var result = Restricted(() => RestrictedProcess.Run(commandLine, Path.GetDirectoryName(Path.GetFullPath(path)) ?? "", null, ScriptMemoryLimit,
             TimeSpan.FromSeconds(Math.Clamp(timeoutSeconds, 1, 3600))));
         return Json(new { exit_code = result.ExitCode, timed_out = result.TimedOut });
     }

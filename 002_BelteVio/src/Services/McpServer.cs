@@ -103,16 +103,12 @@ public sealed class McpServer : IDisposable
         return true;
     }
 
-    /// <summary>HttpListener on localhost and 127.0.0.1, or on all addresses with AllowRemote; null when it cannot start.</summary>
+    /// <summary>HttpListener on localhost only (all a non-elevated Windows account may register), or on all addresses with AllowRemote; null when it cannot start.</summary>
     internal static HttpListener? Listen(int port, bool allowRemote, LogService log, string name)
     {
         var listener = new HttpListener();
         if (allowRemote) listener.Prefixes.Add($"http://+:{port}/");
-        else
-        {
-            listener.Prefixes.Add($"http://localhost:{port}/");
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        }
+        else listener.Prefixes.Add($"http://localhost:{port}/");
         try
         {
             listener.Start();
