@@ -71,9 +71,18 @@ public class AppConfigTests
         McpHarness.Log.Warn(marker + " one\r\ntwo");
         await McpHarness.Log.WaitWrittenAsync(TimeSpan.FromSeconds(5));
 
+        async Task<string> ReadAsync(string path, Func<string, bool> done)
+        {
+            for (var i = 0; ; i++)
+            {
+                try { var text = File.ReadAllText(path); if (done(text) || i >= 50) return text; }
+                catch (IOException) when (i < 50) { }
+                await Task.Delay(20);
+            }
+        }
         var old = Path.Combine(AppPaths.DataDir, "log_old.txt");
-        Assert.StartsWith(big.Substring(0, 36), File.ReadAllText(old));
-        var log = File.ReadAllText(AppPaths.LogFile);
+        Assert.StartsWith(big.Substring(0, 36), await ReadAsync(old, _ => true));
+        var log = await ReadAsync(AppPaths.LogFile, text => text.Contains(marker));
         Assert.True(log.Length < big.Length);
         Assert.Matches(@"\r\n\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3} \[WARN\]\r\n" + marker + @" one\\r\\ntwo(\r\n|$)", log);
     }
