@@ -88,8 +88,10 @@ internal static class Program
                 try
                 {
                     // Messages are handled strictly one at a time: the next line is not read until
-                    // the previous reply has been written, so replies keep request order.
-                    line = await Console.In.ReadLineAsync(cts.Token);
+                    // the previous reply has been written, so replies keep request order. The
+                    // console reader ignores a token once it blocks, so the wait for the line
+                    // observes it instead and Ctrl+C ends an idle bridge.
+                    line = await Task.Run(Console.In.ReadLine).WaitAsync(cts.Token);
                 }
                 catch (OperationCanceledException)
                 {

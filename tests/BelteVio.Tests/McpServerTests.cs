@@ -106,6 +106,36 @@ public class McpServerTests
         Assert.Equal("Test", frame.GetProperty("params").GetProperty("logger").GetString());
     }
 
+    /// <summary>A stream whose writes wait until the gate opens, like a client that stalls.</summary>
+    private sealed class GatedStream : MemoryStream
+    {
+        public readonly TaskCompletionSource<bool> Gate = new();
+        public override async Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+        {
+            await Gate.Task;
+            lock (this) Write(buffer, offset, count);
+        }
+        public string Text { get { lock (this) return Encoding.UTF8.GetString(ToArray()); } }
+    }
+
+    [Fact]
+    public async Task EventStream_KeepAliveDropsNoQueuedFrame()
+    {
+        var hub = new NotifyStreamHub();
+        using var client = hub.Register();
+        var stream = new GatedStream();
+        // The pump takes f0 at once and stalls writing it; f1 to f64 then fill the outbox.
+        hub.Broadcast("f0;");
+        var pump = NotifyStreamPump.RunAsync(client, stream, TimeSpan.FromMilliseconds(10));
+        for (var i = 1; i <= 64; i++) hub.Broadcast($"f{i};");
+        await Task.Delay(300);
+        stream.Gate.SetResult(true);
+        for (var i = 0; i < 500 && !stream.Text.Contains("f64;"); i++) await Task.Delay(10);
+        client.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => pump);
+        Assert.All(Enumerable.Range(0, 65), i => Assert.Contains($"f{i};", stream.Text));
+    }
+
     [Fact]
     public async Task OAuth_RegisterAuthorizeTokenRevoke()
     {

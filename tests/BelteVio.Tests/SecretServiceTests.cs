@@ -39,6 +39,14 @@ public class SecretServiceTests
         Assert.Equal("pässwört 2", value);
         Assert.Equal(["ssh_exec"], meta!.Tools);
         Assert.False(secrets.TryGet("no.such", out _, out _));
+
+        // An unreadable store is refused, not overwritten with the new entry alone.
+        var file = Path.Combine(BelteVio.Helpers.AppPaths.DataDir, "secrets.json");
+        var text = File.ReadAllText(file);
+        File.WriteAllText(file, text.TrimEnd()[..^1]);
+        Assert.ThrowsAny<Exception>(() => secrets.Set("other.one", "v", [], [], ""));
+        Assert.Equal(text.TrimEnd()[..^1], File.ReadAllText(file));
+        File.WriteAllText(file, text);
     }
 
     [Theory]

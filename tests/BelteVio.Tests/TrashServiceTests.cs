@@ -70,6 +70,34 @@ public class TrashServiceTests
         var backup = trash.List().First(e => e.Original == path);
         Assert.Equal("backup", backup.Action);
         Assert.Equal("new", File.ReadAllText(backup.Stored));
+
+        // A current version that cannot be backed up (over 250 MB) stays, and nothing is restored.
+        var (id2, _) = trash.Stash(path, "stash");
+        using (var fs = new FileStream(path, FileMode.Create)) fs.SetLength(TrashService.MaxItemBytes + 1);
+        Assert.StartsWith(Error, trash.Undo(id2!, true));
+        Assert.Equal(TrashService.MaxItemBytes + 1, new FileInfo(path).Length);
+        Assert.Contains(trash.List(), e => e.Id == id2);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void Undo_ForceAtTotalLimit_KeepsTheEntryBeingRestored()
+    {
+        if (Directory.Exists(Path.Combine(AppPaths.DataDir, "trash"))) Directory.Delete(Path.Combine(AppPaths.DataDir, "trash"), true);
+        var path = NewFile();
+        var trash = new TrashService(McpHarness.Log);
+        var (id, _) = trash.Stash(path, "stash");
+        // Two large entries fill the trash to exactly its total limit; the oldest is the one undone.
+        foreach (var size in new[] { TrashService.MaxItemBytes, TrashService.MaxTotalBytes - TrashService.MaxItemBytes - 3 })
+        {
+            var big = NewFile();
+            using (var fs = new FileStream(big, FileMode.Open)) fs.SetLength(size);
+            Assert.NotNull(trash.Stash(big, "stash").id);
+        }
+        File.WriteAllText(path, "new");
+        Assert.DoesNotContain(Error, trash.Undo(id!, true));
+        Assert.Equal("old", File.ReadAllText(path));
+        Directory.Delete(Path.Combine(AppPaths.DataDir, "trash"), true);
     }
 
     [Fact]
@@ -104,6 +132,15 @@ public class TrashServiceTests
 
         var reloaded = new TrashService(McpHarness.Log);
         Assert.False(Directory.Exists(orphan));
-        Assert.True(File.Exists(reloaded.List().Single(e => e.Id == id).Stored));
+        var stored = reloaded.List().Single(e => e.Id == id).Stored;
+        Assert.True(File.Exists(stored));
+
+        // An unreadable journal makes no item folder an orphan.
+        var journal = Path.Combine(AppPaths.DataDir, "trash", "journal.json");
+        var text = File.ReadAllText(journal);
+        File.WriteAllText(journal, text[..^1]);
+        new TrashService(McpHarness.Log).Stash(NewFile(), "backup");
+        Assert.True(File.Exists(stored));
+        File.WriteAllText(journal, text);
     }
 }

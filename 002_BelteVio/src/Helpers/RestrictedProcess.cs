@@ -106,7 +106,11 @@ namespace BelteVio.Helpers
                 {
                     throw new Win32Exception();
                 }
-                string userSidString = WindowsIdentity.GetCurrent().User!.Value;
+                string userSidString;
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    userSidString = identity.User!.Value;
+                }
                 if (!RestrictedProcess.ConvertStringSidToSid(userSidString, out userSid))
                 {
                     throw new Win32Exception();
@@ -202,7 +206,10 @@ namespace BelteVio.Helpers
                         bool timedOut = RestrictedProcess.WaitForSingleObject(processInfo.hProcess, (uint)Math.Min(timeout.TotalMilliseconds, 4.294967294E+09)) == 258U;
                         if (timedOut)
                         {
+                            // TerminateProcess only starts the termination; the wait lets the exit
+                            // code below be the termination code.
                             RestrictedProcess.TerminateProcess(processInfo.hProcess, 1U);
+                            RestrictedProcess.WaitForSingleObject(processInfo.hProcess, uint.MaxValue);
                         }
                         uint exitCode;
                         RestrictedProcess.GetExitCodeProcess(processInfo.hProcess, out exitCode);

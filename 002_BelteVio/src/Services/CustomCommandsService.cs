@@ -173,14 +173,11 @@ public class CustomCommandsService
     {
         try
         {
-            string json;
-            // Only serialization runs under the lock; the file write happens outside it, so two
-            // concurrent saves may finish in either order.
+            // Serialization and the file write run under one lock, so the last change made is
+            // the last one written. A write failure is logged and swallowed, leaving memory and
+            // file out of step until the next successful save.
             lock (_lock)
-                json = JsonSerializer.Serialize(_commands, new JsonSerializerOptions { WriteIndented = true });
-            // A write failure is logged and swallowed, leaving memory and file out of step until
-            // the next successful save.
-            File.WriteAllText(_filePath, json);
+                File.WriteAllText(_filePath, JsonSerializer.Serialize(_commands, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)
         {

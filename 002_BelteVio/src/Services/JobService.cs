@@ -57,6 +57,8 @@ public sealed class JobService : IDisposable
         catch (Exception ex) { _log.Error(Loc.L("[Jobs] Meta-Schreibfehler: ", "[Jobs] Metadata write error: ") + ex.Message); }
     }
 
+    // Synchronized, so the MaxParallel check and the registration of a new job are one step.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public (JobInfo? Info, string? Error) Start(string command, string? shell, string? workingDir, int maxMinutes)
     {
         if (string.IsNullOrWhiteSpace(command)) return (null, Loc.L("command ist leer", "command is empty"));
@@ -122,7 +124,9 @@ public sealed class JobService : IDisposable
             // The job object is created before Start and assigned right after; if assignment fails
             // the job still runs and only a warning is logged.
             var jo = new JobObject(0);
-            proc.Start();
+            // A shell that cannot be launched releases the log file, job object and process.
+            try { proc.Start(); }
+            catch { writer.Dispose(); jo.Dispose(); proc.Dispose(); throw; }
             if (!jo.Assign(proc)) _log.Warn(Loc.L("[Jobs] Job-Object-Zuweisung fehlgeschlagen fuer ", "[Jobs] Job object assignment failed for ") + id);
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
@@ -160,6 +164,7 @@ public sealed class JobService : IDisposable
                 jo.Dispose();
                 _objs.TryRemove(id, out _);
                 _procs.TryRemove(id, out _);
+                proc.Dispose();
                 _log.Info(Loc.L($"[Jobs] beendet {id}: {info.State} (Exit {info.ExitCode})", $"[Jobs] finished {id}: {info.State} (exit {info.ExitCode})"));
                 // Waiters are released only after the final state is saved, so Wait returns a
                 // finished record.

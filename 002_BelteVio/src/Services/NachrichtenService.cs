@@ -363,7 +363,7 @@ public class NachrichtenService
             if (string.IsNullOrEmpty(titel) || string.IsNullOrEmpty(href)) continue;
 
             var date = DateTime.TryParseExact(datum + " " + zeit, "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt)
-                ? new DateTimeOffset(dt, TimeSpan.Zero)
+                ? new DateTimeOffset(dt)
                 : DateTimeOffset.UtcNow;
 
             artikel.Add(new Artikel
@@ -636,7 +636,7 @@ public class NachrichtenService
     {
         // infranken.de <time datetime="yyyy-MM-ddTHH:mm"> ohne Zeitzonenangabe
         return DateTime.TryParseExact(dateStr, "yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt)
-            ? new DateTimeOffset(dt, TimeSpan.Zero)
+            ? new DateTimeOffset(dt)
             : DateTimeOffset.UtcNow;
     }
 

@@ -41,9 +41,9 @@ public static class NotifyStreamPump
         using var timer = new PeriodicTimer(interval);
         while (await timer.WaitForNextTickAsync(ct))
         {
-            // Keep-alives share the outbox, so a full queue drops a real notification to make
-            // room.
-            client.Outbox.Writer.TryWrite(KeepAliveFrame);
+            // Keep-alives share the outbox, so one is queued only while nothing waits there; it
+            // never takes the slot of a real notification.
+            if (client.Outbox.Reader.Count == 0) client.Outbox.Writer.TryWrite(KeepAliveFrame);
         }
     }
 }

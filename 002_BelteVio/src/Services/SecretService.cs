@@ -28,8 +28,8 @@ public sealed class SecretService
     public SecretService(LogService log) { _log = log; }
 
     /// <summary>
-    /// A missing, empty or unparsable file yields an empty store; a later Save then overwrites the
-    /// unreadable file with only the new entries.
+    /// A missing file yields an empty store; an unreadable or unparsable one throws, so no Save
+    /// overwrites the entries it still holds.
     /// </summary>
     private JsonObject Load()
     {
@@ -41,7 +41,7 @@ public sealed class SecretService
         catch (Exception ex)
         {
             _log.Error(Loc.L("[Secrets] Datei nicht lesbar: ", "[Secrets] File not readable: ") + ex.Message);
-            return new JsonObject();
+            throw;
         }
     }
 

@@ -30,6 +30,10 @@ public sealed class TrashService
     private readonly string _root = Path.Combine(AppPaths.DataDir, "trash");
     private readonly object _lock = new();
     private List<TrashEntry> _entries = new();
+    // Set when the journal could not be read; item folders then are no orphans to delete.
+    private bool _journalUnreadable;
+    // The entry Undo is restoring; Purge neither drops nor counts it meanwhile.
+    private TrashEntry? _restoring;
 
     public TrashService(LogService log)
     {
@@ -46,12 +50,12 @@ public sealed class TrashService
     {
         try
         {
-            // A missing journal leaves the list empty. An unreadable one is only logged, and the
-            // later Purge then treats every existing item folder as an orphan and deletes it.
+            // A missing journal leaves the list empty. An unreadable one is logged and leaves the
+            // list empty too, but then PurgeOrphans keeps the existing item folders.
             if (File.Exists(JournalPath))
                 _entries = JsonSerializer.Deserialize<List<TrashEntry>>(File.ReadAllText(JournalPath)) ?? [];
         }
-        catch (Exception ex) { _log.Error(Loc.L("[Trash] Journal nicht lesbar: ", "[Trash] Journal not readable: ") + ex.Message); }
+        catch (Exception ex) { _journalUnreadable = true; _log.Error(Loc.L("[Trash] Journal nicht lesbar: ", "[Trash] Journal not readable: ") + ex.Message); }
     }
 
     private void Save()
@@ -102,7 +106,10 @@ public sealed class TrashService
                 if (isDir)
                 {
                     if (action == "backup") CopyDir(path, stored);
-                    else Directory.Move(path, stored);
+                    // Directory.Move cannot cross volumes; from another drive the folder is copied
+                    // and then deleted.
+                    else if (string.Equals(Path.GetPathRoot(Path.GetFullPath(path)), Path.GetPathRoot(stored), StringComparison.OrdinalIgnoreCase)) Directory.Move(path, stored);
+                    else { CopyDir(path, stored); Directory.Delete(path, true); }
                 }
                 else
                 {
@@ -158,6 +165,7 @@ public sealed class TrashService
             if (orig && !force)
                 return Loc.L("Fehler: Originalpfad belegt: ", "Error: original path is occupied: ") + e.Original
                      + Loc.L(" (force=true zum Ueberschreiben; aktuelle Version wird vorher gesichert)", " (use force=true to overwrite; the current version is backed up first)");
+            _restoring = e;
         }
 
         string? extra = null;
@@ -166,10 +174,10 @@ public sealed class TrashService
             if (orig)
             {
                 // The current version is stashed first, so the restore itself can be undone. When
-                // the backup fails, the original is still deleted, and the failure only appears in
-                // the returned text.
+                // the backup fails, the current version stays and nothing is restored.
                 var (bid, berr) = Stash(e.Original, "backup");
                 extra = bid != null ? Loc.L(" (aktuelle Version gesichert als ", " (current version backed up as ") + bid + ")" : Loc.L(" (Sicherung fehlgeschlagen: ", " (backup failed: ") + berr + ")";
+                if (bid == null) return Loc.L("Fehler: nicht wiederhergestellt: ", "Error: not restored: ") + e.Original + extra;
                 if (Directory.Exists(e.Original)) Directory.Delete(e.Original, true);
                 else File.Delete(e.Original);
             }
@@ -194,6 +202,7 @@ public sealed class TrashService
             }
         }
         catch (Exception ex) { return Loc.L("Fehler: ", "Error: ") + ex.Message; }
+        finally { lock (_lock) _restoring = null; }
         _log.Info("[Trash] undo " + id + ": " + e.Original);
         return Loc.L("Wiederhergestellt: ", "Restored: ") + e.Original + extra;
     }
@@ -212,14 +221,14 @@ public sealed class TrashService
     {
         var cutoff = DateTimeOffset.Now.AddDays(-RetentionDays);
         // ToList takes a snapshot, because Drop removes entries from the list being enumerated.
-        foreach (var e in _entries.Where(e => e.T < cutoff).ToList()) Drop(e);
+        foreach (var e in _entries.Where(e => e.T < cutoff && e != _restoring).ToList()) Drop(e);
         // Orphans are removed before the size pass, but they never count toward the total because
         // the total comes from the journal only.
         PurgeOrphans();
-        long total = _entries.Sum(e => e.Size);
+        long total = _entries.Where(e => e != _restoring).Sum(e => e.Size);
         // This walks oldest first and stops once the total fits. A single entry never exceeds the
         // limit, because Stash caps items at 250 MB.
-        foreach (var e in _entries.OrderBy(e => e.T).ToList())
+        foreach (var e in _entries.Where(e => e != _restoring).OrderBy(e => e.T).ToList())
         {
             if (total <= MaxTotalBytes) break;
             total -= e.Size;
@@ -235,7 +244,7 @@ public sealed class TrashService
     private void PurgeOrphans()
     {
         var itemsRoot = Path.Combine(_root, "items");
-        if (!Directory.Exists(itemsRoot)) return;
+        if (!Directory.Exists(itemsRoot) || _journalUnreadable) return;
         var known = _entries.Select(e => e.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var dir in Directory.GetDirectories(itemsRoot))
         {

@@ -161,7 +161,7 @@ public sealed class ToastOverlay : Control
             {
                 g.FillPath(bg, path);
                 // Akzentstreifen exakt im abgerundeten Pfad
-                var prev = g.Clip;
+                using var prev = g.Clip;
                 using (var clip = new Region(path))
                 {
                     g.Clip = clip;
