@@ -43,9 +43,10 @@ public class SecretServiceTests
         // An unreadable store is refused, not overwritten with the new entry alone.
         var file = Path.Combine(BelteVio.Helpers.AppPaths.DataDir, "secrets.json");
         var text = File.ReadAllText(file);
-        File.WriteAllText(file, text.TrimEnd()[..^1]);
+        var broken = text.TrimEnd()[..^1];
+        File.WriteAllText(file, broken);
         Assert.ThrowsAny<Exception>(() => secrets.Set("other.one", "v", [], [], ""));
-        Assert.Equal(text.TrimEnd()[..^1], File.ReadAllText(file));
+        Assert.Equal(broken, File.ReadAllText(file));
         File.WriteAllText(file, text);
     }
 

@@ -83,7 +83,8 @@ public class TrashServiceTests
     [Fact]
     public void Undo_ForceAtTotalLimit_KeepsTheEntryBeingRestored()
     {
-        if (Directory.Exists(Path.Combine(AppPaths.DataDir, "trash"))) Directory.Delete(Path.Combine(AppPaths.DataDir, "trash"), true);
+        var trashDir = Path.Combine(AppPaths.DataDir, "trash");
+        if (Directory.Exists(trashDir)) Directory.Delete(trashDir, true);
         var path = NewFile();
         var trash = new TrashService(McpHarness.Log);
         var (id, _) = trash.Stash(path, "stash");
@@ -97,7 +98,7 @@ public class TrashServiceTests
         File.WriteAllText(path, "new");
         Assert.DoesNotContain(Error, trash.Undo(id!, true));
         Assert.Equal("old", File.ReadAllText(path));
-        Directory.Delete(Path.Combine(AppPaths.DataDir, "trash"), true);
+        Directory.Delete(trashDir, true);
     }
 
     [Fact]

@@ -225,10 +225,11 @@ public sealed class TrashService
         // Orphans are removed before the size pass, but they never count toward the total because
         // the total comes from the journal only.
         PurgeOrphans();
-        long total = _entries.Where(e => e != _restoring).Sum(e => e.Size);
+        var counted = _entries.Where(e => e != _restoring).ToList();
+        long total = counted.Sum(e => e.Size);
         // This walks oldest first and stops once the total fits. A single entry never exceeds the
         // limit, because Stash caps items at 250 MB.
-        foreach (var e in _entries.Where(e => e != _restoring).OrderBy(e => e.T).ToList())
+        foreach (var e in counted.OrderBy(e => e.T))
         {
             if (total <= MaxTotalBytes) break;
             total -= e.Size;
