@@ -20,13 +20,12 @@ namespace BelteVio.Helpers
         {
             try
             {
-                // Fire-and-forget path: memory limit and timeout are not applied, and Item3 of the
-                // tuple is the PID.
-                return RestrictedProcess.RunCore(commandLine, workDir, null, 0L, TimeSpan.Zero, true).Item3;
+                // Fire-and-forget path: memory limit and timeout are not applied.
+                return RunCore(commandLine, workDir, null, 0L, TimeSpan.Zero, true).Pid;
             }
             catch (Win32Exception ex)
             {
-                throw new InvalidOperationException(RestrictedProcess.DescribeStartFailure(ex, commandLine), ex);
+                throw new InvalidOperationException(DescribeStartFailure(ex, commandLine), ex);
             }
         }
 
@@ -34,18 +33,16 @@ namespace BelteVio.Helpers
         /// Blocks until the process exits or the timeout elapses. On timeout the process is
         /// terminated, and the job object is given memLimitBytes.
         /// </summary>
-        public static RestrictedProcess.Result Run(string commandLine, string workDir, IDictionary<string, string>? env, long memLimitBytes, TimeSpan timeout)
+        public static Result Run(string commandLine, string workDir, IDictionary<string, string>? env, long memLimitBytes, TimeSpan timeout)
         {
             try
             {
-                (int, bool, int) outcome = RestrictedProcess.RunCore(commandLine, workDir, env, memLimitBytes, timeout, false);
-                int exitCode = outcome.Item1;
-                bool timedOut = outcome.Item2;
-                return new RestrictedProcess.Result(exitCode, timedOut);
+                var (exitCode, timedOut, _) = RunCore(commandLine, workDir, env, memLimitBytes, timeout, false);
+                return new Result(exitCode, timedOut);
             }
             catch (Win32Exception ex)
             {
-                throw new InvalidOperationException(RestrictedProcess.DescribeStartFailure(ex, commandLine), ex);
+                throw new InvalidOperationException(DescribeStartFailure(ex, commandLine), ex);
             }
         }
 
@@ -54,11 +51,10 @@ namespace BelteVio.Helpers
             // For a quoted command line this takes the text between the first two quotes, e.g.
             // "\"C:\Tools\x.exe\" -a" gives C:\Tools\x.exe. Otherwise it takes everything before
             // the first space.
-            string program = (commandLine.StartsWith('"') ? commandLine.Split(["\""], StringSplitOptions.None)[1] : commandLine.Split([" "], StringSplitOptions.None)[0]);
-            int nativeErrorCode = ex.NativeErrorCode;
+            string program = commandLine.StartsWith('"') ? commandLine.Split('"')[1] : commandLine.Split(' ')[0];
             // Win32 ERROR_FILE_NOT_FOUND and ERROR_PATH_NOT_FOUND; either the program or workDir
             // is missing.
-            if (nativeErrorCode == 2 || nativeErrorCode == 3)
+            if (ex.NativeErrorCode == 2 || ex.NativeErrorCode == 3)
             {
                 return Loc.L("Programm oder Arbeitsordner nicht gefunden: " + program + ". Programm installieren (z. B. mit 'winget search <Name>') oder Pfad pruefen.", "Program or working directory not found: " + program + ". Install the program (for example via 'winget search <name>') or check the path.");
             }
@@ -69,12 +65,12 @@ namespace BelteVio.Helpers
         /// Returns (exit code, timed out, PID). Every native resource starts as zero and is
         /// released in finally, so a failure at any step frees only what was already obtained.
         /// </summary>
-        private static (int, bool, int) RunCore(string commandLine, string workDir, IDictionary<string, string>? env, long memLimitBytes, TimeSpan timeout, bool launchOnly)
+        private static (int ExitCode, bool TimedOut, int Pid) RunCore(string commandLine, string workDir, IDictionary<string, string>? env, long memLimitBytes, TimeSpan timeout, bool launchOnly)
         {
             IntPtr userSid = IntPtr.Zero;
             IntPtr securityDescriptor = IntPtr.Zero;
             IntPtr tokenInfo = IntPtr.Zero;
-            IntPtr currentProcess = RestrictedProcess.GetCurrentProcess();
+            IntPtr currentProcess = GetCurrentProcess();
             IntPtr processToken = IntPtr.Zero;
             IntPtr restrictedToken = IntPtr.Zero;
             IntPtr adminSid = IntPtr.Zero;
@@ -82,17 +78,16 @@ namespace BelteVio.Helpers
             IntPtr labelBuffer = IntPtr.Zero;
             IntPtr envBlock = IntPtr.Zero;
             IntPtr disableSids = IntPtr.Zero;
-            RestrictedProcess.PROCESS_INFORMATION processInfo = default(RestrictedProcess.PROCESS_INFORMATION);
-            (int, bool, int) result;
+            PROCESS_INFORMATION processInfo = default;
             try
             {
-                if (!RestrictedProcess.OpenProcessToken(currentProcess, 983551U, out processToken))
+                if (!OpenProcessToken(currentProcess, 983551U, out processToken))
                 {
                     // Win32Exception() picks up the last Win32 error, which is only reliable
                     // because these imports set SetLastError = true.
                     throw new Win32Exception();
                 }
-                if (!RestrictedProcess.ConvertStringSidToSid("S-1-5-32-544", out adminSid))
+                if (!ConvertStringSidToSid("S-1-5-32-544", out adminSid))
                 {
                     throw new Win32Exception();
                 }
@@ -102,7 +97,7 @@ namespace BelteVio.Helpers
                 Marshal.WriteInt32(disableSids, IntPtr.Size, 0);
                 // Flag 1 is DISABLE_MAX_PRIVILEGE; the one listed SID (Administrators) becomes
                 // deny-only in the new token.
-                if (!RestrictedProcess.CreateRestrictedToken(processToken, 1U, 1U, disableSids, 0U, IntPtr.Zero, 0U, IntPtr.Zero, out restrictedToken))
+                if (!CreateRestrictedToken(processToken, 1U, 1U, disableSids, 0U, IntPtr.Zero, 0U, IntPtr.Zero, out restrictedToken))
                 {
                     throw new Win32Exception();
                 }
@@ -111,7 +106,7 @@ namespace BelteVio.Helpers
                 {
                     userSidString = identity.User!.Value;
                 }
-                if (!RestrictedProcess.ConvertStringSidToSid(userSidString, out userSid))
+                if (!ConvertStringSidToSid(userSidString, out userSid))
                 {
                     throw new Win32Exception();
                 }
@@ -119,43 +114,40 @@ namespace BelteVio.Helpers
                 // TOKEN_DEFAULT_DACL below once this call has consumed it.
                 tokenInfo = Marshal.AllocHGlobal(IntPtr.Size);
                 Marshal.WriteIntPtr(tokenInfo, userSid);
-                if (!RestrictedProcess.SetTokenInformation(restrictedToken, 4, tokenInfo, (uint)IntPtr.Size))
+                if (!SetTokenInformation(restrictedToken, 4, tokenInfo, (uint)IntPtr.Size))
                 {
                     throw new Win32Exception();
                 }
                 // Grants GENERIC_ALL only to SYSTEM and the current user. This becomes the default
                 // DACL for objects the child creates.
-                if (!RestrictedProcess.ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;;GA;;;SY)(A;;GA;;;" + userSidString + ")", 1U, out securityDescriptor, IntPtr.Zero))
+                if (!ConvertStringSecurityDescriptorToSecurityDescriptor("D:(A;;GA;;;SY)(A;;GA;;;" + userSidString + ")", 1U, out securityDescriptor, IntPtr.Zero))
                 {
                     throw new Win32Exception();
                 }
-                bool daclPresent;
-                IntPtr dacl;
-                bool daclDefaulted;
-                if (!RestrictedProcess.GetSecurityDescriptorDacl(securityDescriptor, out daclPresent, out dacl, out daclDefaulted))
+                if (!GetSecurityDescriptorDacl(securityDescriptor, out _, out IntPtr dacl, out _))
                 {
                     throw new Win32Exception();
                 }
                 // dacl points inside securityDescriptor, so the descriptor must stay allocated
                 // until this call returns; it is freed in finally.
                 Marshal.WriteIntPtr(tokenInfo, dacl);
-                if (!RestrictedProcess.SetTokenInformation(restrictedToken, 6, tokenInfo, (uint)IntPtr.Size))
+                if (!SetTokenInformation(restrictedToken, 6, tokenInfo, (uint)IntPtr.Size))
                 {
                     throw new Win32Exception();
                 }
-                if (!RestrictedProcess.ConvertStringSidToSid("S-1-16-8192", out integritySid))
+                if (!ConvertStringSidToSid("S-1-16-8192", out integritySid))
                 {
                     throw new Win32Exception();
                 }
-                uint lengthSid = RestrictedProcess.GetLengthSid(integritySid);
+                uint lengthSid = GetLengthSid(integritySid);
                 // TOKEN_MANDATORY_LABEL is a SID pointer plus a 32-bit attribute; the size passed
                 // below is two pointer widths plus the SID length.
-                labelBuffer = Marshal.AllocHGlobal((int)((long)IntPtr.Size + 4L + (long)(ulong)lengthSid + 4L + 4L));
+                labelBuffer = Marshal.AllocHGlobal((int)(IntPtr.Size + 4 + lengthSid + 4 + 4));
                 Marshal.WriteIntPtr(labelBuffer, 0, integritySid);
                 // 32 is SE_GROUP_INTEGRITY, required for the label to be accepted as an integrity
                 // level.
                 Marshal.WriteInt32(labelBuffer, IntPtr.Size, 32);
-                if (!RestrictedProcess.SetTokenInformation(restrictedToken, 25, labelBuffer, (uint)(IntPtr.Size * 2) + lengthSid))
+                if (!SetTokenInformation(restrictedToken, 25, labelBuffer, (uint)(IntPtr.Size * 2) + lengthSid))
                 {
                     throw new Win32Exception();
                 }
@@ -167,30 +159,30 @@ namespace BelteVio.Helpers
                     // Windows expects environment blocks sorted case-insensitively. Each
                     // "KEY=value" ends in NUL and the block ends in an extra NUL, e.g. {B=2, a=1}
                     // becomes "a=1\0B=2\0\0".
-                    foreach (KeyValuePair<string, string> pair in env.OrderBy((KeyValuePair<string, string> k) => k.Key, StringComparer.OrdinalIgnoreCase))
+                    foreach (KeyValuePair<string, string> pair in env.OrderBy(k => k.Key, StringComparer.OrdinalIgnoreCase))
                     {
                         envBuilder.Append(pair.Key).Append('=').Append(pair.Value).Append('\0');
                     }
                     envBuilder.Append('\0');
                     envBlock = Marshal.StringToHGlobalUni(envBuilder.ToString());
                 }
-                RestrictedProcess.STARTUPINFO si = new RestrictedProcess.STARTUPINFO
+                STARTUPINFO si = new STARTUPINFO
                 {
-                    cb = Marshal.SizeOf<RestrictedProcess.STARTUPINFO>()
+                    cb = Marshal.SizeOf<STARTUPINFO>()
                 };
                 StringBuilder cmd = new StringBuilder(commandLine);
                 // Run creates the process suspended, without a console window and with a Unicode
                 // environment; launchOnly sets only the Unicode-environment flag.
-                if (!RestrictedProcess.CreateProcessAsUser(restrictedToken, null, cmd, IntPtr.Zero, IntPtr.Zero, false, (uint)(launchOnly ? 1024 : 134218756), envBlock, workDir, ref si, out processInfo))
+                if (!CreateProcessAsUser(restrictedToken, null, cmd, IntPtr.Zero, IntPtr.Zero, false, (uint)(launchOnly ? 1024 : 134218756), envBlock, workDir, ref si, out processInfo))
                 {
                     throw new Win32Exception();
                 }
                 if (launchOnly)
                 {
-                    RestrictedProcess.ResumeThread(processInfo.hThread);
+                    ResumeThread(processInfo.hThread);
                     // Both process handles are closed in finally, so the caller receives only the
                     // PID.
-                    result = (0, false, processInfo.dwProcessId);
+                    return (0, false, processInfo.dwProcessId);
                 }
                 else
                 {
@@ -199,20 +191,19 @@ namespace BelteVio.Helpers
                         // Assigned while the main thread is still suspended, so the job's limit
                         // applies before the child executes anything.
                         job.AssignHandle(processInfo.hProcess);
-                        RestrictedProcess.ResumeThread(processInfo.hThread);
+                        ResumeThread(processInfo.hThread);
                         // Clamped just below 0xFFFFFFFF, which WaitForSingleObject treats as
                         // infinite. A zero timeout therefore ends in termination unless the
                         // process has already exited. 258 is WAIT_TIMEOUT.
-                        bool timedOut = RestrictedProcess.WaitForSingleObject(processInfo.hProcess, (uint)Math.Min(timeout.TotalMilliseconds, 4.294967294E+09)) == 258U;
+                        bool timedOut = WaitForSingleObject(processInfo.hProcess, (uint)Math.Min(timeout.TotalMilliseconds, uint.MaxValue - 1)) == 258U;
                         if (timedOut)
                         {
                             // TerminateProcess only starts the termination; the wait lets the exit
                             // code below be the termination code.
-                            RestrictedProcess.TerminateProcess(processInfo.hProcess, 1U);
-                            RestrictedProcess.WaitForSingleObject(processInfo.hProcess, uint.MaxValue);
+                            TerminateProcess(processInfo.hProcess, 1U);
+                            WaitForSingleObject(processInfo.hProcess, uint.MaxValue);
                         }
-                        uint exitCode;
-                        RestrictedProcess.GetExitCodeProcess(processInfo.hProcess, out exitCode);
+                        GetExitCodeProcess(processInfo.hProcess, out uint exitCode);
                         return ((int)exitCode, timedOut, processInfo.dwProcessId);
                     }
                 }
@@ -223,31 +214,31 @@ namespace BelteVio.Helpers
                 // Convert* APIs with LocalFree, and Marshal buffers with FreeHGlobal.
                 if (processInfo.hProcess != IntPtr.Zero)
                 {
-                    RestrictedProcess.CloseHandle(processInfo.hProcess);
+                    CloseHandle(processInfo.hProcess);
                 }
                 if (processInfo.hThread != IntPtr.Zero)
                 {
-                    RestrictedProcess.CloseHandle(processInfo.hThread);
+                    CloseHandle(processInfo.hThread);
                 }
                 if (processToken != IntPtr.Zero)
                 {
-                    RestrictedProcess.CloseHandle(processToken);
+                    CloseHandle(processToken);
                 }
                 if (restrictedToken != IntPtr.Zero)
                 {
-                    RestrictedProcess.CloseHandle(restrictedToken);
+                    CloseHandle(restrictedToken);
                 }
                 if (adminSid != IntPtr.Zero)
                 {
-                    RestrictedProcess.LocalFree(adminSid);
+                    LocalFree(adminSid);
                 }
                 if (userSid != IntPtr.Zero)
                 {
-                    RestrictedProcess.LocalFree(userSid);
+                    LocalFree(userSid);
                 }
                 if (securityDescriptor != IntPtr.Zero)
                 {
-                    RestrictedProcess.LocalFree(securityDescriptor);
+                    LocalFree(securityDescriptor);
                 }
                 if (tokenInfo != IntPtr.Zero)
                 {
@@ -255,7 +246,7 @@ namespace BelteVio.Helpers
                 }
                 if (integritySid != IntPtr.Zero)
                 {
-                    RestrictedProcess.LocalFree(integritySid);
+                    LocalFree(integritySid);
                 }
                 if (labelBuffer != IntPtr.Zero)
                 {
@@ -270,7 +261,6 @@ namespace BelteVio.Helpers
                     Marshal.FreeHGlobal(envBlock);
                 }
             }
-            return result;
         }
 
         [DllImport("kernel32.dll")]
@@ -298,7 +288,7 @@ namespace BelteVio.Helpers
         private static extern bool SetTokenInformation(IntPtr tok, int cls, IntPtr info, uint len);
 
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern bool CreateProcessAsUser(IntPtr tok, string? app, StringBuilder cmd, IntPtr pa, IntPtr ta, bool inherit, uint flags, IntPtr env, string dir, ref RestrictedProcess.STARTUPINFO si, out RestrictedProcess.PROCESS_INFORMATION pi);
+        private static extern bool CreateProcessAsUser(IntPtr tok, string? app, StringBuilder cmd, IntPtr pa, IntPtr ta, bool inherit, uint flags, IntPtr env, string dir, ref STARTUPINFO si, out PROCESS_INFORMATION pi);
 
         [DllImport("kernel32.dll")]
         private static extern uint ResumeThread(IntPtr t);
