@@ -30,11 +30,10 @@ namespace BelteVio.Services
             // Both dates are UTC calendar dates. The range is today through today plus tage.
             var von = DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             var bis = DateTime.UtcNow.AddDays(tage).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            var laengengrad = lat.ToString(CultureInfo.InvariantCulture);
-            var breitengrad = lon.ToString(CultureInfo.InvariantCulture);
+            var breitengrad = lat.ToString(CultureInfo.InvariantCulture);
+            var laengengrad = lon.ToString(CultureInfo.InvariantCulture);
 
-            // The query parameters are filled from the variables exactly as they are named above.
-            var url = $"https://api.brightsky.dev/weather?lat={laengengrad}&lon={breitengrad}&date={von}&last_date={bis}";
+            var url = $"https://api.brightsky.dev/weather?lat={breitengrad}&lon={laengengrad}&date={von}&last_date={bis}";
             _log.Info(Loc.L("[WetterService] Abruf: ", "[WetterService] request: ") + url);
 
             var raw = await _http.GetStringAsync(url);
