@@ -80,7 +80,7 @@ public class NachrichtenService
     {
         // A null or empty filter means all sources. Otherwise a source is kept if its URL contains
         // any filter entry, ignoring case, so "main-echo" selects all four MainEcho feeds.
-        var quellen = Quellen as IEnumerable<string>;
+        IEnumerable<string> quellen = Quellen;
         if (quellenFilter != null && quellenFilter.Length > 0)
             quellen = Quellen.Where(q => quellenFilter.Any(f => q.Contains(f, StringComparison.OrdinalIgnoreCase)));
 
@@ -115,9 +115,8 @@ public class NachrichtenService
     {
         try
         {
-            var quelle = url;
             var html = await _http.GetStringAsync(url);
-            var ergebnis = ParseSource(quelle, html);
+            var ergebnis = ParseSource(url, html);
             _log.Info(Loc.L($"[NachrichtenService] {url}: {ergebnis.Count} Artikel geparst", $"[NachrichtenService] {url}: {ergebnis.Count} articles parsed"));
             return ergebnis;
         }
@@ -161,9 +160,8 @@ public class NachrichtenService
             var sw = System.Diagnostics.Stopwatch.StartNew();
             try
             {
-                var quelle = url;
                 var html = await _http.GetStringAsync(url);
-                var artikel = ParseSource(quelle, html);
+                var artikel = ParseSource(url, html);
                 var neuesteZeit = artikel.Count > 0 ? (DateTimeOffset?)artikel.Max(x => x.Published) : null;
                 // A reachable page that yields zero items is still reported with an error text.
                 // Aktuell uses the same cutoff rule as FetchAllAsync, without dedupe.
@@ -189,22 +187,20 @@ public class NachrichtenService
             var block = karte.Groups[1].Value;
             var titelMatch = Regex.Match(block, @"<h3[^>]*class=""content-card-headline""[^>]*>\s*<a href=""([^""]+)""[^>]*>(.*?)</a>", RegexOptions.Singleline);
             if (!titelMatch.Success) continue;
-            var absolutePath = titelMatch.Groups[1].Value;
+            var href = titelMatch.Groups[1].Value;
             // Kicker-Block aus dem Headline-Link entfernen, sonst landet er im Titel
-            var headline = StripTags(Regex.Replace(titelMatch.Groups[2].Value, @"<div[^>]*class=""kicker""[^>]*>.*?</div>", "", RegexOptions.Singleline)).Trim();
+            var titel = StripTags(Regex.Replace(titelMatch.Groups[2].Value, @"<div[^>]*class=""kicker""[^>]*>.*?</div>", "", RegexOptions.Singleline)).Trim();
             var imageMatch = Regex.Match(block, @"data-src=""(https://[^""]+\.(?:jpg|jpeg|png|webp))");
             var summaryMatch = Regex.Match(block, @"<p class=""line-clamp""[^>]*>(.*?)</p>", RegexOptions.Singleline);
             var dateMatch = Regex.Match(block, @"<li class=""content-card-meta-date"">\s*([\d.]+)\s*</li>");
 
-            var titel = headline;
-            var absolute = absolutePath;
-            if (string.IsNullOrEmpty(titel) || string.IsNullOrEmpty(absolute)) continue;
+            if (string.IsNullOrEmpty(titel) || string.IsNullOrEmpty(href)) continue;
 
             artikel.Add(new Artikel
             {
                 Title = titel,
                 Summary = StripTags(summaryMatch.Groups[1].Value).Trim(),
-                Url = "https://www.meine-news.de" + absolute,
+                Url = "https://www.meine-news.de" + href,
                 ImageUrl = imageMatch.Groups[1].Value,
                 Source = "meine-news.de",
                 Category = sourceUrl.Contains("blaulicht") ? "Blaulicht" : "Allgemein",
@@ -223,9 +219,9 @@ public class NachrichtenService
         // whatever element it sits on.
         var bloecke = Regex.Matches(html, @"<article[^>]*>(.*?)</article>", RegexOptions.Singleline);
 
-        foreach (Match block0 in bloecke)
+        foreach (Match blockMatch in bloecke)
         {
-            var block = block0.Groups[1].Value;
+            var block = blockMatch.Groups[1].Value;
             var titelMatch = Regex.Match(block, @"<h\d[^>]*>(.*?)</h\d>", RegexOptions.Singleline);
             var linkMatch = Regex.Match(block, @"href=""([^""]+)""");
             var imageMatch = Regex.Match(block, @"src=""(https://[^""]+\.(?:jpg|png|webp))""");
@@ -298,9 +294,9 @@ public class NachrichtenService
             @"<div id=""artikel_id_\d+""[^>]*class=""artikel_uebersicht[^""]*"">(.*?)<div class=""clear""></div>\s*</div>",
             RegexOptions.Singleline);
 
-        foreach (Match block0 in bloecke)
+        foreach (Match blockMatch in bloecke)
         {
-            var block = block0.Groups[1].Value;
+            var block = blockMatch.Groups[1].Value;
 
             var titelMatch = Regex.Match(block, @"<h2><a href=""([^""]+)""[^>]*>(.*?)</a></h2>", RegexOptions.Singleline);
             if (!titelMatch.Success) continue;
@@ -387,9 +383,9 @@ public class NachrichtenService
         var artikel = new List<Artikel>();
         var items = Regex.Matches(xml, @"<item>(.*?)</item>", RegexOptions.Singleline);
 
-        foreach (Match item0 in items)
+        foreach (Match itemMatch in items)
         {
-            var item = item0.Groups[1].Value;
+            var item = itemMatch.Groups[1].Value;
             var titel = StripTags(Regex.Match(item, @"<title>(.*?)</title>", RegexOptions.Singleline).Groups[1].Value).Trim();
             var link = Regex.Match(item, @"<link>(.*?)</link>", RegexOptions.Singleline).Groups[1].Value.Trim();
             var pubDate = Regex.Match(item, @"<pubDate>(.*?)</pubDate>", RegexOptions.Singleline).Groups[1].Value.Trim();
@@ -496,9 +492,9 @@ public class NachrichtenService
         // Matching goes by the trimmed link, extracted the same way as in ParseWordPressRss, so
         // both sets agree on the key. Only CDATA-wrapped categories are considered. The title is
         // taken raw, before tag stripping.
-        foreach (Match item0 in Regex.Matches(xml, @"<item>(.*?)</item>", RegexOptions.Singleline))
+        foreach (Match itemMatch in Regex.Matches(xml, @"<item>(.*?)</item>", RegexOptions.Singleline))
         {
-            var item = item0.Groups[1].Value;
+            var item = itemMatch.Groups[1].Value;
             var link = Regex.Match(item, @"<link>(.*?)</link>", RegexOptions.Singleline).Groups[1].Value.Trim();
             var kategorien = string.Join(" ", Regex.Matches(item, @"<category><!\[CDATA\[(.*?)\]\]></category>").Select(c => c.Groups[1].Value));
             var text = kategorien + " " + Regex.Match(item, @"<title>(.*?)</title>", RegexOptions.Singleline).Groups[1].Value;
@@ -519,9 +515,9 @@ public class NachrichtenService
         var category = sourceUrl.Contains("blaulicht") ? "Blaulicht" : "Allgemein";
 
         var items = Regex.Matches(xml, @"<item>(.*?)</item>", RegexOptions.Singleline);
-        foreach (Match item0 in items)
+        foreach (Match itemMatch in items)
         {
-            var item = item0.Groups[1].Value;
+            var item = itemMatch.Groups[1].Value;
             // The title is only found when it is wrapped in CDATA. A plain title yields an empty
             // string, and the item is skipped.
             var titel = StripTags(Regex.Match(item, @"<title>\s*<!\[CDATA\[(.*?)\]\]>\s*</title>", RegexOptions.Singleline).Groups[1].Value).Trim();
