@@ -13,8 +13,8 @@ public class AppConfig
 {
     public string McpToken { get; private set; } = "";
     public string HttpToken { get; private set; } = "";
-    public int McpPort { get; private set; } = 8390;
-    public int HttpPort { get; private set; } = 8388;
+    public int McpPort { get; private set; } = DefaultMcpPort;
+    public int HttpPort { get; private set; } = DefaultHttpPort;
     public const int DefaultMcpPort = 8390;
     public const int DefaultHttpPort = 8388;
     public bool HttpEnabled { get; private set; }
@@ -101,7 +101,7 @@ public class AppConfig
             if (sftpName is not null)
             {
                 if (sftpHost.Length > 0) _sftpServers.Add(new SftpServerConfig(sftpName, sftpHost, sftpPort, sftpUser, sftpPass, sftpPrint));
-                sftpName = null; sftpHost = sftpUser = sftpPass = sftpPrint = ""; sftpPort = 22; return;
+                sftpName = null; sftpHost = sftpUser = sftpPass = sftpPrint = ""; sftpPort = 22;
             }
         }
         foreach (var raw in File.ReadAllLines(envPath, Encoding.UTF8))

@@ -23,5 +23,5 @@ public static class ServerCaption
     public static string Mcp(AppConfig config) => $"MCP :{config.McpPort}";
 
     /// <summary>An em dash separates the application name from the endpoints, a bar separates both endpoints.</summary>
-    public static string Title(AppConfig config) => $"{"elroMex"} — {Http(config)} | {Mcp(config)}";
+    public static string Title(AppConfig config) => $"elroMex — {Http(config)} | {Mcp(config)}";
 }
