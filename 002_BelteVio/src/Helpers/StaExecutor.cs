@@ -3,11 +3,11 @@ using System.Threading;
 
 namespace BelteVio.Helpers;
 
+/// <summary>
+/// Runs queued actions one at a time on a single background STA thread.
+/// </summary>
 public sealed class StaExecutor : IDisposable
 {
-    /// <summary>
-    /// Runs queued actions one at a time on a single background STA thread.
-    /// </summary>
     private readonly Thread _thread;
     private int _staThreadId;
     private readonly BlockingCollection<Action> _queue = new();

@@ -12,12 +12,12 @@ namespace BelteVio.Services;
 /// </summary>
 public sealed class SecretService
 {
+    private readonly LogService _log;
+    private readonly string _file = Path.Combine(AppPaths.DataDir, "secrets.json");
     /// <summary>
     /// Every read-modify-write of the store runs under this lock, so concurrent Set and Delete
     /// calls cannot lose each other's entries.
     /// </summary>
-    private readonly LogService _log;
-    private readonly string _file = Path.Combine(AppPaths.DataDir, "secrets.json");
     private readonly object _lock = new();
     // Fixed application entropy + CurrentUser scope: another local
     // process/user cannot read the store, and plaintext never lands on disk.
