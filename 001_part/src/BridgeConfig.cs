@@ -116,7 +116,7 @@ internal sealed record BridgeConfig(string McpUrl, string Token, TimeSpan Timeou
         // The empty default makes FirstNonEmpty return null, so the trailing ?? keeps the token
         // non-null.
         string token = FirstNonEmpty(argToken, envToken, fileToken, "") ?? "";
-        string timeoutText = FirstNonEmpty(argTimeout, envTimeout, fileTimeout, 30d.ToString(CultureInfo.InvariantCulture));
+        string timeoutText = FirstNonEmpty(argTimeout, envTimeout, fileTimeout, "30");
 
         if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {

@@ -114,10 +114,10 @@ public class CustomCommandsService
                 type = "app_start_url";
             else
             {
-                string ext2 = System.IO.Path.GetExtension(prozess).TrimStart('.').ToLowerInvariant();
+                string extension = System.IO.Path.GetExtension(prozess).TrimStart('.').ToLowerInvariant();
                 // Extension compare is lowercased, so "Tool.PS1" counts as a script; anything
                 // else, including no extension, is treated as an executable.
-                bool isScript = ext2 is "ps1" or "vbs" or "bat" or "cmd" or "py";
+                bool isScript = extension is "ps1" or "vbs" or "bat" or "cmd" or "py";
                 type = isScript ? "run_script" : "app_start_exe";
             }
 

@@ -226,11 +226,11 @@ public sealed class OAuthService
             return;
         }
         // Client_name downstream in HTML-Consent-Seite und Log eingebettet — sanitizen, kontrollzeichen entfernen.
-        name = new string(name!.Where(c => !char.IsControl(c)).Take(100).ToArray());
+        name = new string(name.Where(c => !char.IsControl(c)).Take(100).ToArray());
         var c = new Client
         {
             Id = Rand(16),
-            Name = name!.Length > 0 ? name : Loc.L("unbenannt", "unnamed"),
+            Name = name.Length > 0 ? name : Loc.L("unbenannt", "unnamed"),
             RedirectUris = uris,
             Created = DateTimeOffset.UtcNow,
         };

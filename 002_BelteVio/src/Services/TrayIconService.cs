@@ -128,14 +128,14 @@ public class TrayIconService : IDisposable
             return;
         }
 
-        var firstLogin = _config.CreatedOnThisStart;
+        var firstStart = _config.CreatedOnThisStart;
         _log.Success(Loc.L("[App] Bereit: " + _config.McpUrl + " - nächster Schritt: Tray-Menü \"MCP-Client-Konfiguration kopieren\" und im Client einfügen", "[App] Ready: " + _config.McpUrl + " - next step: tray menu \"Copy MCP client configuration\" and paste it into your client"));
-        var message = firstLogin
+        var message = firstStart
             ? Loc.L("Zum Verbinden: Rechtsklick auf dieses Symbol, \"MCP-Client-Konfiguration kopieren\". Eigene Zugangsdaten (optional) über \"Konfiguration (.env) öffnen\".", "To connect: right-click this icon, \"Copy MCP client configuration\". Add your own credentials (optional) via \"Open configuration (.env)\".")
             : StatusLine;
         // A first start gets an 8-second balloon for the setup hint. Later starts get 3 seconds
         // for the status line.
-        _notifyIcon.ShowBalloonTip(firstLogin ? 8000 : 3000, Loc.L("elroMex gestartet", "elroMex started"), message, ToolTipIcon.Info);
+        _notifyIcon.ShowBalloonTip(firstStart ? 8000 : 3000, Loc.L("elroMex gestartet", "elroMex started"), message, ToolTipIcon.Info);
     }
 
     /// <summary>Verhindert doppelte Abo-Dialoge.</summary>

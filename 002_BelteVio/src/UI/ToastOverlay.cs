@@ -44,8 +44,7 @@ public sealed class ToastOverlay : Control
     {
         get
         {
-            var cp = base.CreateParams;
-            return DarkModeHelper.MakeTransparent(cp);
+            return DarkModeHelper.MakeTransparent(base.CreateParams);
         }
     }
 
@@ -103,7 +102,7 @@ public sealed class ToastOverlay : Control
             var targetY = (_items.Count - 1 - i) * (CardHeight + Gap);
             // Moves 30% of the remaining distance per tick, so a new card starting at -CardHeight
             // eases in from below without overshooting.
-            _items[i].CurrentY += ((targetY - _items[i].CurrentY) * 0.3f);
+            _items[i].CurrentY += (targetY - _items[i].CurrentY) * 0.3f;
         }
 
         if (_items.Count == 0)
