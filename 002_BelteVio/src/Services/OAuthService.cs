@@ -13,7 +13,6 @@ namespace BelteVio.Services;
 /// Authentifizierung beim Authorize-Consent erfolgt ausschliesslich durch Wissen des
 /// bestehenden MCP-Tokens (jeder Scope) oder des Viewer-Tokens -- kein passwortloses
 /// E-Mail-Login, damit kein Fremder sich Zugang selbst verschaffen kann.
-/// Grenzen & Rate-Limit: _docs/050_OAUTH_AS.md.
 /// </summary>
 public sealed class OAuthService
 {
