@@ -7,4 +7,3 @@ namespace BelteVio.Services;
 /// call.
 /// </summary>
 public sealed record AuditEntry(DateTimeOffset T, string Tool, string St, long Ms, string Args, string Err);
-public sealed record UsageEntry(long Count, DateTimeOffset Last);

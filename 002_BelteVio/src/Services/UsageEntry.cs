@@ -1,0 +1,3 @@
+namespace BelteVio.Services;
+
+public sealed record UsageEntry(long Count, DateTimeOffset Last);
