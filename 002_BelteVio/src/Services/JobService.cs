@@ -17,7 +17,7 @@ public sealed class JobService : IDisposable
     private readonly string _dir = Path.Combine(AppPaths.DataDir, "jobs");
     private readonly ConcurrentDictionary<string, JobInfo> _jobs = new();
     private readonly ConcurrentDictionary<string, Process> _procs = new();
-    private readonly ConcurrentDictionary<string, JobObject> _objs = new();
+    private readonly ConcurrentDictionary<string, JobObject> _jobObjects = new();
     private readonly ConcurrentDictionary<string, TaskCompletionSource> _done = new(); // signaled at completion
 
     public JobService(LogService log)
@@ -97,13 +97,13 @@ public sealed class JobService : IDisposable
         {
             var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
             var writer = new StreamWriter(new FileStream(LogPath(id), FileMode.Create, FileAccess.Write, FileShare.ReadWrite), new UTF8Encoding(false)) { AutoFlush = true };
-            var wlock = new object();
+            var writerLock = new object();
             void OnData(string? line)
             {
                 if (line == null) return;
                 // stdout and stderr events arrive on separate threads, and the exit task disposes
-                // the writer, so every writer access holds wlock.
-                lock (wlock)
+                // the writer, so every writer access holds writerLock.
+                lock (writerLock)
                 {
                     // Byte count is an estimate: UTF-8 length plus 2 for the line break, checked
                     // before each write, so the file can go past MaxLogBytes by one line plus the
@@ -123,15 +123,15 @@ public sealed class JobService : IDisposable
             proc.ErrorDataReceived += (_, e) => OnData(e.Data);
             // The job object is created before Start and assigned right after; if assignment fails
             // the job still runs and only a warning is logged.
-            var jo = new JobObject(0);
+            var jobObject = new JobObject(0);
             // A shell that cannot be launched releases the log file, job object and process.
             try { proc.Start(); }
-            catch { writer.Dispose(); jo.Dispose(); proc.Dispose(); throw; }
-            if (!jo.Assign(proc)) _log.Warn(Loc.L("[Jobs] Job-Object-Zuweisung fehlgeschlagen fuer ", "[Jobs] Job object assignment failed for ") + id);
+            catch { writer.Dispose(); jobObject.Dispose(); proc.Dispose(); throw; }
+            if (!jobObject.Assign(proc)) _log.Warn(Loc.L("[Jobs] Job-Object-Zuweisung fehlgeschlagen fuer ", "[Jobs] Job object assignment failed for ") + id);
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
 
-            _jobs[id] = info; _procs[id] = proc; _objs[id] = jo;
+            _jobs[id] = info; _procs[id] = proc; _jobObjects[id] = jobObject;
             var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             _done[id] = tcs;
             Persist(info);
@@ -153,7 +153,7 @@ public sealed class JobService : IDisposable
                 // stdout/stderr readers finish, so no OnData call comes in after the writer is
                 // disposed.
                 try { proc.WaitForExit(); } catch (Exception ex) { Swallow.Log(ex); } // ensure async output handlers done
-                lock (wlock) writer.Dispose();
+                lock (writerLock) writer.Dispose();
                 info.Ended = DateTimeOffset.Now;
                 try { info.ExitCode = proc.ExitCode; } catch (Exception ex) { Swallow.Log(ex); }
                 // Only a job still "running" gets a final state here, so a "cancelled" set by
@@ -161,8 +161,8 @@ public sealed class JobService : IDisposable
                 if (info.State == "running")
                     info.State = timedOut ? "timeout" : (info.ExitCode == 0 ? "done" : "failed");
                 Persist(info);
-                jo.Dispose();
-                _objs.TryRemove(id, out _);
+                jobObject.Dispose();
+                _jobObjects.TryRemove(id, out _);
                 _procs.TryRemove(id, out _);
                 proc.Dispose();
                 _log.Info(Loc.L($"[Jobs] beendet {id}: {info.State} (Exit {info.ExitCode})", $"[Jobs] finished {id}: {info.State} (exit {info.ExitCode})"));
@@ -219,6 +219,6 @@ public sealed class JobService : IDisposable
 
     public void Dispose()
     {
-        foreach (var o in _objs.Values) o.Dispose();
+        foreach (var o in _jobObjects.Values) o.Dispose();
     }
 }

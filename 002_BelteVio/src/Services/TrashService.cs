@@ -146,7 +146,7 @@ public sealed class TrashService
     public string Undo(string id, bool force)
     {
         TrashEntry e;
-        bool orig;
+        bool occupied;
         lock (_lock)
         {
             // The lookup ignores case, matching the HashSet comparer in PurgeOrphans.
@@ -161,8 +161,8 @@ public sealed class TrashService
             }
             // The occupied check and the restore are done under separate locks. Between them the
             // lock is released, because Stash takes it again and runs inside the try.
-            orig = File.Exists(e.Original) || Directory.Exists(e.Original);
-            if (orig && !force)
+            occupied = File.Exists(e.Original) || Directory.Exists(e.Original);
+            if (occupied && !force)
                 return Loc.L("Fehler: Originalpfad belegt: ", "Error: original path is occupied: ") + e.Original
                      + Loc.L(" (force=true zum Ueberschreiben; aktuelle Version wird vorher gesichert)", " (use force=true to overwrite; the current version is backed up first)");
             _restoring = e;
@@ -171,13 +171,13 @@ public sealed class TrashService
         string? extra = null;
         try
         {
-            if (orig)
+            if (occupied)
             {
                 // The current version is stashed first, so the restore itself can be undone. When
                 // the backup fails, the current version stays and nothing is restored.
-                var (bid, berr) = Stash(e.Original, "backup");
-                extra = bid != null ? Loc.L(" (aktuelle Version gesichert als ", " (current version backed up as ") + bid + ")" : Loc.L(" (Sicherung fehlgeschlagen: ", " (backup failed: ") + berr + ")";
-                if (bid == null) return Loc.L("Fehler: nicht wiederhergestellt: ", "Error: not restored: ") + e.Original + extra;
+                var (backupId, backupError) = Stash(e.Original, "backup");
+                extra = backupId != null ? Loc.L(" (aktuelle Version gesichert als ", " (current version backed up as ") + backupId + ")" : Loc.L(" (Sicherung fehlgeschlagen: ", " (backup failed: ") + backupError + ")";
+                if (backupId == null) return Loc.L("Fehler: nicht wiederhergestellt: ", "Error: not restored: ") + e.Original + extra;
                 if (Directory.Exists(e.Original)) Directory.Delete(e.Original, true);
                 else File.Delete(e.Original);
             }
